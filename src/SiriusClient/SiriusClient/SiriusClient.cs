@@ -162,7 +162,7 @@ namespace Sirius
             }
             catch (TaskCanceledException tce)
             {
-                if (tce.CancellationToken.IsCancellationRequested)
+                if (token.IsCancellationRequested)
                     throw;
 
                 throw new TimeoutException($"Http request timed out({Timeout})", tce);
@@ -200,8 +200,9 @@ namespace Sirius
                 siriusHttpClient.BaseAddress = Host;
                 siriusHttpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                 siriusHttpClient.DefaultRequestHeaders.Add("Authorization", $"Token token=\"{ConsumerApiToken}\"");
-                siriusHttpClient.DefaultRequestHeaders.Add("ignore-metering", ignoreMetering ? "true" : "false");
             }
+            siriusHttpClient.DefaultRequestHeaders.Remove("ignore-metering");
+            siriusHttpClient.DefaultRequestHeaders.Add("ignore-metering", ignoreMetering ? "true" : "false");
             return siriusHttpClient;
         }
 
