@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Sirius.Tests
 {
-    public class SiriusClientTests
+    public class SiriusClientTests : ISiriusLogger
     {
         private const string Token = "secret-token-9876";
 
@@ -28,7 +28,7 @@ namespace Sirius.Tests
 
         private SiriusClient NewClient(bool withLogger, Func<HttpRequestMessage, CancellationToken, Task<HttpResponseMessage>> respond)
         {
-            var client = withLogger ? new SiriusClient(new Logger(this)) : new SiriusClient();
+            var client = withLogger ? new SiriusClient(this) : new SiriusClient();
             client.Host = new Uri("http://sirius.test");
             client.ConsumerApiToken = Token;
             client.SetBaseHttpHandler(new Handler(this, respond));
@@ -43,6 +43,16 @@ namespace Sirius.Tests
         private static UpdateRequest Request()
         {
             return new UpdateRequest { product = "app", semver = "1.0.0", installed_packages = new[] { new InstalledPackage { name = "core", semver = "1.0.0", channel = "stable" } } };
+        }
+
+        public void LogInfo(string message)
+        {
+            log.Add(message);
+        }
+
+        public void LogError(string message, HttpStatusCode? statusCode, Exception exception)
+        {
+            errors.Add(statusCode);
         }
 
         [Fact]
@@ -167,26 +177,6 @@ namespace Sirius.Tests
                 test.requests.Add(request);
                 test.bodies.Add(request.Content == null ? null : await request.Content.ReadAsStringAsync());
                 return await respond(request, cancellationToken);
-            }
-        }
-
-        private class Logger : ISiriusLogger
-        {
-            private readonly SiriusClientTests test;
-
-            public Logger(SiriusClientTests test)
-            {
-                this.test = test;
-            }
-
-            public void LogInfo(string message)
-            {
-                test.log.Add(message);
-            }
-
-            public void LogError(string message, HttpStatusCode? statusCode, Exception exception)
-            {
-                test.errors.Add(statusCode);
             }
         }
 
