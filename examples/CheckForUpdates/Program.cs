@@ -29,8 +29,15 @@ foreach (var package in response.Manifest.Packages)
     foreach (var available in package.AvailablePackages)
     {
         Console.WriteLine($"Available: {package.Name} {available.Semver} ({available.Channel}), sha256 {available.Sha256}");
-        var folder = Directory.CreateDirectory(Path.Combine(args[2], package.Name, available.Semver));
-        using (var file = File.Create(Path.Combine(folder.FullName, available.FileHash.OriginalFilename)))
+        var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(args[2])) + Path.DirectorySeparatorChar;
+        var path = Path.GetFullPath(Path.Combine(root, package.Name, available.Semver, available.FileHash.OriginalFilename));
+        if (!path.StartsWith(root))
+        {
+            Console.Error.WriteLine($"Refused {path}: outside {root}");
+            return 1;
+        }
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        using (var file = File.Create(path))
         {
             await client.DownloadFileAsync(new Uri(available.FileHash.Url), file, CancellationToken.None, logger);
         }

@@ -159,6 +159,12 @@ namespace Sirius.Tests
                 var cancelled = await Assert.ThrowsAnyAsync<Exception>(() => call(new CancellationToken(true)));
                 Assert.IsAssignableFrom<OperationCanceledException>(cancelled);
             }
+
+            client.Timeout = TimeSpan.FromMilliseconds(200);
+            foreach (var call in calls)
+            {
+                await Assert.ThrowsAsync<TimeoutException>(() => call(CancellationToken.None));
+            }
         }
 
         private class Handler : HttpMessageHandler

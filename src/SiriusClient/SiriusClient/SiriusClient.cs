@@ -51,6 +51,9 @@ namespace Sirius
 
                 if (c.Timeout != this.Timeout)
                 {
+                    // A client that has sent a request can't change its timeout: start a new one
+                    siriusHttpClient = null;
+                    c = getSiriusHttpClient(ignoreMetering);
                     c.Timeout = this.Timeout;
                 }
 
@@ -92,6 +95,7 @@ namespace Sirius
 
                 if (client.Timeout != Timeout)
                 {
+                    client = downloadClient = getClient();
                     client.Timeout = Timeout;
                 }
 
@@ -128,6 +132,7 @@ namespace Sirius
 
                 if (client.Timeout != Timeout)
                 {
+                    client = downloadClient = getClient();
                     client.Timeout = Timeout;
                 }
 
