@@ -158,11 +158,11 @@ namespace Sirius
 
                         if (canReportProgress)
                         {
-                            progress.Report((totalRead * 1d) / (len * 1d) * 100);
+                            progress.Report((double)totalRead / len * 100);
                         }
 
                         token.ThrowIfCancellationRequested();
-                    };
+                    }
                 }
             }
             catch (TaskCanceledException tce)
